@@ -1,0 +1,9 @@
+namespace CaltaVan
+{
+    public class JsonFromSmartphone
+    {
+	    public string url;
+        public string requestJson;
+        public int type;
+    }
+}
