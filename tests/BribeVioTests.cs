@@ -1,10 +1,18 @@
 using System.IO;
+using System.Xml.Linq;
+using System.Linq;
 using Xunit;
 
 namespace Tests
 {
     public class BribeVioTests
     {
+        private static string Setting(Host host, string key)
+        {
+            return XDocument.Load(Path.Combine(host.Bin, "BribeVio.exe.config")).Descendants("add")
+                .First(e => (string)e.Attribute("key") == key).Attribute("value").Value;
+        }
+
         [Fact]
         public void TestStartsTheServiceInTheConsoleAndStopsOnEnter()
         {
@@ -15,6 +23,84 @@ namespace Tests
                 Assert.True(status["active"]);
                 Assert.Equal("Disconnected", status["status"]);
                 host.Stop();
+            }
+        }
+
+        [Fact]
+        public void HelpPrintsTheUsage()
+        {
+            using (var host = new Host())
+            {
+                Assert.Equal(0, host.Start("help").Exit());
+                Assert.Contains("BribeVio install serviceport=1339 allowport=1337", host.Output);
+                Assert.Contains("BribeVio uninstall", host.Output);
+            }
+        }
+
+        [Fact]
+        public void InstallWritesThePortAndPasswordOrRefusesABadPort()
+        {
+            using (var host = new Host())
+            {
+                Assert.Equal(0, host.Start("install serviceport=1400 hotspotpassword=pass#id#").Exit());
+                Assert.Equal("http://localhost:1400/hotspot", Setting(host, "baseAddress"));
+                Assert.Equal("pass#id#", Setting(host, "hotspotPassword"));
+                Assert.Equal(255, host.Start("install serviceport=abc").Exit());
+                Assert.Contains("Invalid port: ", host.Output);
+                Assert.Equal(0, host.Start("install").Exit());
+                Assert.Equal(host.Url, Setting(host, "baseAddress"));
+                host.Registry.Clear();
+                Assert.Equal(255, host.Start("install").Exit());
+            }
+        }
+
+        [Fact]
+        public void InstallAddsTheFirewallRuleAndUninstallRemovesItOnlyWhenAskedInOrder()
+        {
+            using (var host = new Host())
+            {
+                string rules = Path.Combine(host.Dir, "netsh-rules.txt");
+                host.Start("install serviceport=1400 allowport=1337 allowprogram=/opt/web/server").Exit();
+                Assert.Equal("name=BribeVio dir=in action=allow protocol=TCP localport=1337 program=/opt/web/server\n", File.ReadAllText(rules));
+                host.Start("removefirewall uninstall").Exit();
+                Assert.Contains("localport=1337", File.ReadAllText(rules));
+                host.Start("uninstall removefirewall").Exit();
+                Assert.Equal("", File.ReadAllText(rules));
+                host.Start("install serviceport=1400").Exit();
+                Assert.Equal("name=BribeVio dir=in action=allow\n", File.ReadAllText(rules));
+            }
+        }
+
+        [Fact]
+        public void RunsAsAServiceUntilSigterm()
+        {
+            using (var host = new Host())
+            {
+                string lockFile = Path.Combine(host.Dir, "lock");
+                Assert.Equal(0, host.Start("", "mono-service -l:" + lockFile + " -d:" + host.Dir).Exit());
+                string log = Path.Combine(host.Dir, "hotspot.log");
+                Host.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("URI="), 30, "not started");
+                Host.Until(() => { try { return host.Get("/wifidirect/status") != null; } catch (System.Net.WebException) { return false; } }, 30, "no answer");
+                System.Diagnostics.Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
+                Host.Until(() => File.ReadAllText(log).Contains("Logger shutdown"), 30, "not stopped");
+                Assert.Contains("OnStop", File.ReadAllText(log));
+            }
+        }
+
+        [Fact]
+        public void TheFirstStartWithSetupSetsTheHostedNetworkUpAndClearsTheFlag()
+        {
+            using (var host = new Host())
+            {
+                string config = Path.Combine(host.Bin, "BribeVio.exe.config");
+                File.WriteAllText(config, File.ReadAllText(config).Replace("\"setup\" value=\"false\"", "\"setup\" value=\"true\""));
+                host.Start("test").WaitFor("::ready");
+                Assert.Contains("/setup?ssid=", host.Output);
+                Assert.Equal("false", Setting(host, "setup"));
+                host.Stop();
+                host.Start("test").WaitFor("::ready");
+                host.Stop();
+                Assert.Equal(2, host.Output.Split(new[] { "/setup?ssid=" }, 0).Length);
             }
         }
     }

@@ -71,10 +71,11 @@ namespace Tests
         }
 
         /// <summary>Starts a program of the build output (BribeVio.exe unless named) with these arguments, as the README does.</summary>
-        public Host Start(string arguments, string program = "mono", string exe = null)
+        public Host Start(string arguments, string runner = "mono", string exe = "BribeVio.exe")
         {
             WriteRegistry();
-            var info = new ProcessStartInfo(program, (exe ?? Path.Combine(Bin, "BribeVio.exe")) + " " + arguments)
+            string[] command = (runner + " ").Split(new[] { ' ' }, 2);
+            var info = new ProcessStartInfo(command[0], command[1] + Path.Combine(Bin, exe) + " " + arguments)
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,

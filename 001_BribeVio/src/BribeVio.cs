@@ -342,11 +342,20 @@ namespace BribeVio
                         throw;
                     }
                 }
+                // Without allowport= and allowprogram= the rule allows all ports and programs.
+                Firewall("add rule name=\"" + SeltenoServiceHostName + "\" dir=in action=allow"
+                    + (seltenoApplicationPort != null ? " protocol=TCP localport=" + seltenoApplicationPort : "")
+                    + (seltenoApplicationPath != null ? " program=\"" + seltenoApplicationPath + "\"" : ""));
             }
             catch (Exception ex)
             {
                 Console.Error.WriteLine(ex.Message);
             }
+        }
+
+        private static void Firewall(string rule)
+        {
+            Process.Start(new ProcessStartInfo("netsh", "advfirewall firewall " + rule) { UseShellExecute = false }).WaitForExit();
         }
 
         private static void Uninstall()
@@ -374,6 +383,10 @@ namespace BribeVio
                         }
                         throw;
                     }
+                }
+                if (removeFirewall)
+                {
+                    Firewall("delete rule name=\"" + SeltenoServiceHostName + "\"");
                 }
             }
             catch (Exception ex)
