@@ -1,18 +1,10 @@
 using System.IO;
-using System.Xml.Linq;
-using System.Linq;
 using Xunit;
 
 namespace Tests
 {
     public class BribeVioTests
     {
-        private static string Setting(Host host, string key)
-        {
-            return XDocument.Load(Path.Combine(host.Bin, "BribeVio.exe.config")).Descendants("add")
-                .First(e => (string)e.Attribute("key") == key).Attribute("value").Value;
-        }
-
         [Fact]
         public void TestStartsTheServiceInTheConsoleAndStopsOnEnter()
         {
@@ -43,12 +35,12 @@ namespace Tests
             using (var host = new Host())
             {
                 Assert.Equal(0, host.Start("install serviceport=1400 hotspotpassword=pass#id#").Exit());
-                Assert.Equal("http://localhost:1400/hotspot", Setting(host, "baseAddress"));
-                Assert.Equal("pass#id#", Setting(host, "hotspotPassword"));
+                Assert.Equal("http://localhost:1400/hotspot", host.Config("baseAddress"));
+                Assert.Equal("pass#id#", host.Config("hotspotPassword"));
                 Assert.Equal(255, host.Start("install serviceport=abc").Exit());
                 Assert.Contains("Invalid port: ", host.Output);
                 Assert.Equal(0, host.Start("install").Exit());
-                Assert.Equal(host.Url, Setting(host, "baseAddress"));
+                Assert.Equal(host.Url, host.Config("baseAddress"));
                 host.Registry.Clear();
                 Assert.Equal(255, host.Start("install").Exit());
             }
@@ -92,11 +84,10 @@ namespace Tests
         {
             using (var host = new Host())
             {
-                string config = Path.Combine(host.Bin, "BribeVio.exe.config");
-                File.WriteAllText(config, File.ReadAllText(config).Replace("\"setup\" value=\"false\"", "\"setup\" value=\"true\""));
+                host.Config("setup", "true");
                 host.Start("test").WaitFor("::ready");
                 Assert.Contains("/setup?ssid=", host.Output);
-                Assert.Equal("false", Setting(host, "setup"));
+                Assert.Equal("false", host.Config("setup"));
                 host.Stop();
                 host.Start("test").WaitFor("::ready");
                 host.Stop();

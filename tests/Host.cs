@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
+using System.Xml.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -32,6 +33,21 @@ namespace Tests
             CopyDirectory(Path.Combine(Root, "001_BribeVio/bin/Debug/net48"), Bin);
             File.WriteAllText(Path.Combine(Dir, "adapter.txt"), adapter);
             Registry["HotspotWindowsServicePort"] = Port;
+            Config("setup", "false");
+        }
+
+        /// <summary>Reads a setting of the copy's BribeVio.exe.config, or sets it when a value is given.</summary>
+        public string Config(string key, string value = null)
+        {
+            string file = Path.Combine(Bin, "BribeVio.exe.config");
+            var config = XDocument.Load(file);
+            var setting = config.Descendants("add").First(e => (string)e.Attribute("key") == key).Attribute("value");
+            if (value != null)
+            {
+                setting.Value = value;
+                config.Save(file);
+            }
+            return setting.Value;
         }
 
         public string Bin { get { return Path.Combine(Dir, "bin"); } }

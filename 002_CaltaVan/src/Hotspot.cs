@@ -750,11 +750,8 @@ namespace CaltaVan
 
             IntPtr pWlanHostedNetworkStatus = IntPtr.Zero;
             WlanHostedNetworkQueryStatus(clientHandle, out pWlanHostedNetworkStatus, IntPtr.Zero);
-            // The pointer is rebuilt from ToInt32, which keeps only the low 32 bits of the
-            // address. If the query fails and returns a zero pointer, PtrToStructure is still
-            // called on it.
-            IntPtr ip = new IntPtr(pWlanHostedNetworkStatus.ToInt32());
-            WLAN_HOSTED_NETWORK_STATUS Status = (WLAN_HOSTED_NETWORK_STATUS)Marshal.PtrToStructure(ip, typeof(WLAN_HOSTED_NETWORK_STATUS));
+            // If the query fails and returns a zero pointer, PtrToStructure is still called on it.
+            WLAN_HOSTED_NETWORK_STATUS Status = (WLAN_HOSTED_NETWORK_STATUS)Marshal.PtrToStructure(pWlanHostedNetworkStatus, typeof(WLAN_HOSTED_NETWORK_STATUS));
             String status = Status.HostedNetworkState.ToString();
 
             info.status = status;

@@ -207,7 +207,7 @@ namespace CaltaVan
         public void ResetHotspotPassword()
         {
             logger.Debug("/resetpwd");
-            
+            Hotspot.ResetHotspotPassword();
         }
 
         public  List<Peer> GetPeers()
