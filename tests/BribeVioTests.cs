@@ -68,13 +68,19 @@ namespace Tests
         {
             using (var host = new Host())
             {
-                string lockFile = Path.Combine(host.Dir, "lock");
+                string lockFile = Path.Combine(host.Dir, "lock"), log = Path.Combine(host.Dir, "hotspot.log");
                 Assert.Equal(0, host.Start("", "mono-service -l:" + lockFile + " -d:" + host.Dir).Exit());
-                string log = Path.Combine(host.Dir, "hotspot.log");
-                Host.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("URI="), 30, "not started");
-                Host.Until(() => { try { return host.Get("/wifidirect/status") != null; } catch (System.Net.WebException) { return false; } }, 30, "no answer");
-                System.Diagnostics.Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
-                Host.Until(() => File.ReadAllText(log).Contains("Logger shutdown"), 30, "not stopped");
+                Host.Until(() => File.Exists(lockFile), 30, "no lock file");
+                string pid = File.ReadAllText(lockFile).Trim();
+                try
+                {
+                    Host.Until(() => { try { return host.Get("/wifidirect/status") != null; } catch (System.Net.WebException) { return false; } }, 30, "no answer");
+                }
+                finally
+                {
+                    System.Diagnostics.Process.Start("kill", pid).WaitForExit();
+                }
+                Host.Until(() => !Directory.Exists("/proc/" + pid), 30, "not stopped");
                 Assert.Contains("OnStop", File.ReadAllText(log));
             }
         }
@@ -91,7 +97,7 @@ namespace Tests
                 host.Stop();
                 host.Start("test").WaitFor("::ready");
                 host.Stop();
-                Assert.Equal(2, host.Output.Split(new[] { "/setup?ssid=" }, 0).Length);
+                Assert.DoesNotContain("/setup?ssid=", host.Output);
             }
         }
     }

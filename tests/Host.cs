@@ -31,7 +31,7 @@ namespace Tests
         public Host(string adapter = "")
         {
             CopyDirectory(Path.Combine(Root, "001_BribeVio/bin/Debug/net48"), Bin);
-            File.WriteAllText(Path.Combine(Dir, "adapter.txt"), adapter);
+            Adapter = adapter;
             Registry["HotspotWindowsServicePort"] = Port;
             Config("setup", "false");
         }
@@ -51,7 +51,11 @@ namespace Tests
         }
 
         public string Bin { get { return Path.Combine(Dir, "bin"); } }
-        public string Adapter { get { return File.ReadAllText(Path.Combine(Dir, "adapter.txt")); } }
+        public string Adapter
+        {
+            get { return File.ReadAllText(Path.Combine(Dir, "adapter.txt")); }
+            set { File.WriteAllText(Path.Combine(Dir, "adapter.txt"), value); }
+        }
         public string Output { get { lock (output) return output.ToString(); } }
         public string Url { get { return "http://localhost:" + Port + "/hotspot"; } }
 
@@ -64,12 +68,16 @@ namespace Tests
             return port;
         }
 
-        private static void CopyDirectory(string from, string to)
+        public static void CopyDirectory(string from, string to)
         {
             Directory.CreateDirectory(to);
             foreach (string file in Directory.GetFiles(from))
             {
                 File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            }
+            foreach (string folder in Directory.GetDirectories(from))
+            {
+                CopyDirectory(folder, Path.Combine(to, Path.GetFileName(folder)));
             }
         }
 
@@ -90,6 +98,7 @@ namespace Tests
         public Host Start(string arguments, string runner = "mono", string exe = "BribeVio.exe")
         {
             WriteRegistry();
+            lock (output) output.Clear();
             string[] command = (runner + " ").Split(new[] { ' ' }, 2);
             var info = new ProcessStartInfo(command[0], command[1] + Path.Combine(Bin, exe) + " " + arguments)
             {
@@ -149,7 +158,7 @@ namespace Tests
             using (var client = new WebClient())
             {
                 string json = client.DownloadString(Url + route);
-                return json.Length == 0 ? null : new JavaScriptSerializer().DeserializeObject(json);
+                return json.Length == 0 || json == "null" ? null : new JavaScriptSerializer().DeserializeObject(json);
             }
         }
 

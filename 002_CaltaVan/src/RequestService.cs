@@ -20,6 +20,7 @@ namespace CaltaVan
             try
             {
                 jfs = (JsonFromSmartphone)serializer.Deserialize(input, typeof(JsonFromSmartphone));
+                requestThread(jfs.url, jfs.requestJson, jfs.type);
             }
             catch (Exception)
             {
