@@ -153,7 +153,7 @@ namespace Tests
         }
 
         [Fact]
-        public void RequestServiceRelaysTheCommandAsAJsonPost()
+        public async Task RequestServiceRelaysTheCommandAsAJsonPost()
         {
             var listener = new HttpListener();
             string url = "http://localhost:" + Host.FreePort() + "/command/";
@@ -166,7 +166,7 @@ namespace Tests
             Assert.Equal("application/json", context.Request.ContentType);
             Assert.Equal("{\"on\":true}", new StreamReader(context.Request.InputStream).ReadToEnd());
             context.Response.Close();
-            Assert.True(sent.Wait(10000));
+            await sent;
             listener.Stop();
         }
     }
