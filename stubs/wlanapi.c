@@ -119,7 +119,9 @@ unsigned int WlanRegisterNotification(void *handle, unsigned int source, int ign
 
 unsigned int WlanHostedNetworkInitSettings(void *handle, int *failReason, void *reserved)
 {
-    if (currentState() == STATE_UNAVAILABLE && enabled)
+    unsigned char stations[MAX_STATIONS][6];
+    int count;
+    if (readAdapter(stations, &count) == 0)
     {
         return fail(ERROR_INVALID_STATE, REASON_INTERFACE_UNAVAILABLE, failReason);
     }
