@@ -161,7 +161,9 @@ namespace Tests
             listener.Start();
             new RequestService(null).handleSmartphoneCommand("{not json");
             var sent = Task.Run(() => new RequestService(null).handleSmartphoneCommand("{\"url\":\"" + url + "\",\"requestJson\":\"{\\\"on\\\":true}\",\"type\":1}"));
-            var context = listener.GetContext();
+            var received = listener.GetContextAsync();
+            Assert.Same(received, await Task.WhenAny(received, Task.Delay(10000)));
+            var context = await received;
             Assert.Equal("POST", context.Request.HttpMethod);
             Assert.Equal("application/json", context.Request.ContentType);
             Assert.Equal("{\"on\":true}", new StreamReader(context.Request.InputStream).ReadToEnd());
