@@ -70,17 +70,17 @@ namespace Tests
             {
                 string lockFile = Path.Combine(host.Dir, "lock"), log = Path.Combine(host.Dir, "hotspot.log");
                 Assert.Equal(0, host.Start("", "mono-service -l:" + lockFile + " -d:" + host.Dir).Exit());
-                Host.Until(() => File.Exists(lockFile), 30, "no lock file");
+                Host.Until(() => File.Exists(lockFile), 30, () => "no lock file");
                 string pid = File.ReadAllText(lockFile).Trim();
                 try
                 {
-                    Host.Until(() => { try { return host.Get("/wifidirect/status") != null; } catch (System.Net.WebException) { return false; } }, 30, "no answer");
+                    Host.Until(() => { try { return host.Get("/wifidirect/status") != null; } catch (System.Net.WebException) { return false; } }, 30, () => "no answer");
                 }
                 finally
                 {
                     System.Diagnostics.Process.Start("kill", pid).WaitForExit();
                 }
-                Host.Until(() => !Directory.Exists("/proc/" + pid), 30, "not stopped");
+                Host.Until(() => !Directory.Exists("/proc/" + pid), 30, () => "not stopped");
                 Assert.Contains("OnStop", File.ReadAllText(log));
             }
         }

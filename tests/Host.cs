@@ -125,14 +125,14 @@ namespace Tests
         /// <summary>Waits until the output holds the text.</summary>
         public void WaitFor(string text, int seconds = 30)
         {
-            Until(() => Output.Contains(text), seconds, "no '" + text + "' in:\n" + Output);
+            Until(() => Output.Contains(text), seconds, () => "no '" + text + "' in:\n" + Output);
         }
 
-        public static void Until(Func<bool> condition, int seconds, string message)
+        public static void Until(Func<bool> condition, int seconds, Func<string> message)
         {
             for (var end = DateTime.Now.AddSeconds(seconds); !condition(); Thread.Sleep(200))
             {
-                Assert.True(DateTime.Now < end, message);
+                Assert.True(DateTime.Now < end, message());
             }
         }
 

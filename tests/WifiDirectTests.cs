@@ -20,7 +20,7 @@ namespace Tests
 
         private static dynamic Connected(Host host)
         {
-            Host.Until(() => host.Get("/wifidirect/status")["connected"], 30, "not connected:\n" + host.Output);
+            Host.Until(() => host.Get("/wifidirect/status")["connected"], 30, () => "not connected:\n" + host.Output);
             return host.Get("/wifidirect/status");
         }
 
@@ -64,7 +64,7 @@ namespace Tests
                 host.Get("/wifidirect/terminate");
                 Assert.False(host.Get("/wifidirect/status")["connected"]);
                 string log = Path.Combine(helper, "Python/pythonlog.txt");
-                Host.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("GET /selteno/hotspot/resetPairing?id=P-1234"), 10, "no reset");
+                Host.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("GET /selteno/hotspot/resetPairing?id=P-1234"), 10, () => "no reset");
 
                 host.Get("/wifidirect/setup?name=" + Base64("two"));
                 Assert.Equal("P-5678", Connected(host)["connectedpeer"]["id"]);
@@ -128,7 +128,7 @@ namespace Tests
                 Thread.Sleep(4000);
                 Assert.Equal(stopped, scans());
                 host.Get("/wifidirect/start");
-                Host.Until(() => scans() > stopped, 10, "no discovery");
+                Host.Until(() => scans() > stopped, 10, () => "no discovery");
                 host.Stop();
             }
         }
