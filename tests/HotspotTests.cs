@@ -109,6 +109,7 @@ namespace Tests
             Assert.Equal("127.0.0.1", peer.iPAddress);
             Assert.Equal("3C-A0-67-11-22-33", peer.macAddress);
             Assert.Equal("localhost", IPUtils.GetIpHostName(mac));
+            Environment.SetEnvironmentVariable("ARP_TABLE", null);
             File.Delete(arp);
         }
     }

@@ -136,9 +136,9 @@ namespace Tests
         [Fact]
         public void ZallaLixUnpairsThePeersWhoseIdContainsTheArgument()
         {
+            string zallaLix = Path.Combine(Host.Root, "003_ZallaLix/bin/Debug/net48/ZallaLix.exe");
             using (var host = new Host("peer P-1234|Phone one|1\npeer P-1235|Phone two|1\npeer Q-1|Other|1\n"))
             {
-                string zallaLix = Path.Combine(Host.Root, "003_ZallaLix/bin/Debug/net48/ZallaLix.exe");
                 host.Start("P-123", exe: zallaLix).Exit();
                 Assert.Contains("Unpair completed", host.Output);
                 Assert.Contains("peer P-1234|Phone one|0", host.Adapter);
@@ -147,7 +147,7 @@ namespace Tests
             }
             using (var host = new Host("peer P-1234|Phone one|1\n"))
             {
-                host.Start("", exe: Path.Combine(Host.Root, "003_ZallaLix/bin/Debug/net48/ZallaLix.exe")).Exit(5);
+                host.Start("", exe: zallaLix).Exit(5);
                 Assert.DoesNotContain("unpair", host.Output);
             }
         }
