@@ -221,10 +221,10 @@ unsigned int WlanHostedNetworkQueryProperty(void *handle, int opcode, unsigned i
     return ERROR_SUCCESS;
 }
 
-/* A passphrase is 8 to 63 characters; the given length may count the terminating NUL. */
+/* A passphrase is 8 to 63 characters; the given length counts the terminating NUL after them. */
 unsigned int WlanHostedNetworkSetSecondaryKey(void *handle, unsigned int length, const char *data, int isPassPhrase, int persistent, int *failReason, void *reserved)
 {
-    unsigned int n = data != NULL ? (unsigned int) strnlen(data, length) : 0;
+    unsigned int n = data != NULL && length > 0 ? (unsigned int) strnlen(data, length - 1) : 0;
     if (n < 8 || n > 63)
     {
         return fail(ERROR_INVALID_PARAMETER, REASON_BAD_PARAMETERS, failReason);

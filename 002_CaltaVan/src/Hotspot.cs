@@ -115,12 +115,13 @@ namespace CaltaVan
                 logger.Debug("Terminating Connection");
                 wifiservice.terminateConnection();
                 // Clears the stored Wi-Fi Direct ID after the connection ends. Any exception,
-                // including a null wifiservice, is only logged.
+                // including a null wifiservice, is logged and passed on to the caller.
                 wifiservice.setWifiDirectID(null, null);
             }
             catch (Exception e)
             {
                 logger.Debug(e.ToString());
+                throw;
             }
         }
 
@@ -657,6 +658,7 @@ namespace CaltaVan
             }
             catch (Exception e)
             {
+                featureNotAvailable = true;
                 if (clientHandle != IntPtr.Zero)
                 {
                     RegisterNotification(false, wlanNotificationCallback);
@@ -735,12 +737,12 @@ namespace CaltaVan
 
         private List<Peer> GetJointedPeers()
         {
-            return jointedPeers;
+            lock (jointedPeers) return new List<Peer>(jointedPeers);
         }
 
         private int GetPeersCount()
         {
-            return jointedPeers.Count;
+            lock (jointedPeers) return jointedPeers.Count;
         }
 
         private void GetStatus(ref HotspotInfo info)
@@ -816,6 +818,7 @@ namespace CaltaVan
             IntPtr pBool = Marshal.AllocHGlobal(Marshal.SizeOf(true));
             Marshal.StructureToPtr(true, pBool, false);
             result = WlanHostedNetworkSetProperty(clientHandle, WLAN_HOSTED_NETWORK_OPCODE.wlan_hosted_network_opcode_enable, (uint)Marshal.SizeOf(true), pBool, out reason, IntPtr.Zero);
+            Marshal.FreeHGlobal(pBool);
 
             if (result != ERROR_SUCCESS || reason != WLAN_HOSTED_NETWORK_REASON.wlan_hosted_network_reason_success)
             {
@@ -835,12 +838,12 @@ namespace CaltaVan
                 conSettings.hostedNetworkSSID.uSSIDLength = ssid.Length;
                 Marshal.StructureToPtr(conSettings, pConSettingsBuffer, false);
                 result = WlanHostedNetworkSetProperty(clientHandle, WLAN_HOSTED_NETWORK_OPCODE.wlan_hosted_network_opcode_connection_settings, size, pConSettingsBuffer, out reason, IntPtr.Zero);
+                Marshal.FreeHGlobal(pConSettingsBuffer);
 
                 if (result == ERROR_SUCCESS)
                 {
                     // The secondary key is passed with a trailing NUL, and its length counts that
-                    // NUL. ResetPwd passes the key without it, so the two paths hand different
-                    // lengths for the same password.
+                    // NUL, here as in ResetPwd.
                     String pwd = hotspotDefaultPassword + '\0';
                     result = WlanHostedNetworkSetSecondaryKey(clientHandle, (uint)pwd.Length, pwd, true, true, out reason, IntPtr.Zero);
                 }
@@ -865,7 +868,8 @@ namespace CaltaVan
             }
 
             uint result; WLAN_HOSTED_NETWORK_REASON reason;
-            result = WlanHostedNetworkSetSecondaryKey(clientHandle, (uint)hotspotDefaultPassword.Length, hotspotDefaultPassword, true, true, out reason, IntPtr.Zero);
+            String pwd = hotspotDefaultPassword + '\0';
+            result = WlanHostedNetworkSetSecondaryKey(clientHandle, (uint)pwd.Length, pwd, true, true, out reason, IntPtr.Zero);
 
             if (result != ERROR_SUCCESS || reason != WLAN_HOSTED_NETWORK_REASON.wlan_hosted_network_reason_success)
             {
@@ -894,7 +898,7 @@ namespace CaltaVan
 
         private void ResetHotspotService()
         {
-            jointedPeers.Clear();
+            lock (jointedPeers) jointedPeers.Clear();
         }
 
         private static string GetDefaultSSID()
@@ -1057,7 +1061,7 @@ namespace CaltaVan
             logger.Debug(joined.macAddress + " join");
             // Each authenticated join adds an entry, so the same MAC address can appear more than
             // once.
-            jointedPeers.Add(joined);
+            lock (jointedPeers) jointedPeers.Add(joined);
         }
 
         private void OnPeerLeave(WLAN_HOSTED_NETWORK_PEER_STATE state)
@@ -1065,13 +1069,16 @@ namespace CaltaVan
             string mac = IPUtils.MacToString(state.PeerMacAddress);
             // Removes at most one matching entry and then breaks out at once, because modifying
             // the list while the enumeration continued would throw.
-            foreach (Peer peer in jointedPeers)
+            lock (jointedPeers)
             {
-                if (peer.macAddress.Equals(mac))
+                foreach (Peer peer in jointedPeers)
                 {
-                    jointedPeers.Remove(peer);
-                    logger.Debug(mac + " leave");
-                    break;
+                    if (peer.macAddress.Equals(mac))
+                    {
+                        jointedPeers.Remove(peer);
+                        logger.Debug(mac + " leave");
+                        break;
+                    }
                 }
             }
         }
@@ -1099,14 +1106,13 @@ namespace CaltaVan
                 if (ret != 0) throw new Win32Exception(ret);
 
                 int rowSize = Marshal.SizeOf(typeof(MIB_IPADDRROW));
-                // The table starts with a 32-bit row count followed by the rows. The int pointer
-                // arithmetic assumes 32-bit addresses.
+                // The table starts with a 32-bit row count followed by the rows.
                 int rowNum = Marshal.ReadInt32(pBuffer);
-                int rowBegin = (int)pBuffer + sizeof(int);
+                IntPtr rowBegin = pBuffer + sizeof(int);
 
                 for (int i = 0; i < rowNum; i++)
                 {
-                    IntPtr pRow = (IntPtr)((int)rowBegin + i * rowSize);
+                    IntPtr pRow = rowBegin + i * rowSize;
                     MIB_IPADDRROW row = (MIB_IPADDRROW)Marshal.PtrToStructure(pRow, typeof(MIB_IPADDRROW));
 
                     String ip = IPToString(IPAddress.NetworkToHostOrder(row._address));

@@ -38,7 +38,15 @@ namespace CaltaVan
         public void ActivateWifiDirect()
         {
             Hotspot.setWifiDirectActive(true);
-            StartWifiDirect();
+            try
+            {
+                StartWifiDirect();
+            }
+            catch (Exception)
+            {
+                Hotspot.setWifiDirectActive(false);
+                throw;
+            }
         }
 
         public HotspotInfo GetAllInfos()
@@ -86,7 +94,7 @@ namespace CaltaVan
             }
             catch (Exception e)
             {
-                logger.Debug(e.StackTrace);
+                return makeError(e);
             }
             return null;
         }
@@ -101,7 +109,7 @@ namespace CaltaVan
             }
             catch (Exception e)
             {
-                logger.Debug(e.StackTrace);
+                return makeError(e);
             }
             return null;
         }
@@ -117,6 +125,7 @@ namespace CaltaVan
             catch (Exception e)
             {
                 logger.Debug(e.StackTrace);
+                throw;
             }
         }
 
@@ -130,6 +139,7 @@ namespace CaltaVan
             catch (Exception e)
             {
                 logger.Debug(e.StackTrace);
+                throw;
             }
         }
 
