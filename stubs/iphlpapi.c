@@ -59,8 +59,3 @@ unsigned int GetIpNetTable(void *table, unsigned int *size, int order)
     memcpy((char *) table + sizeof(unsigned int), rows, count * sizeof(IPNETROW));
     return 0;
 }
-
-void FreeMibTable(void *memory)
-{
-    free(memory);
-}

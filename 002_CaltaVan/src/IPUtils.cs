@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.ComponentModel;
 using System.Threading.Tasks;
@@ -100,11 +101,20 @@ namespace CaltaVan
                     if(mac.Equals(macAddress))
                     {
                         String ip = new IPAddress(BitConverter.GetBytes(row.dwAddr)).ToString();
+                        // Without a reverse DNS entry the peer is known by its address.
+                        String hostName = ip;
+                        try
+                        {
+                            hostName = Dns.GetHostEntry(ip).HostName;
+                        }
+                        catch (SocketException)
+                        {
+                        }
                         return new Peer()
                         {
                             macAddress = macAddress,
                             iPAddress = ip,
-                            hostName = Dns.GetHostEntry(ip).HostName
+                            hostName = hostName
                         };
                     }
                 }
@@ -112,7 +122,7 @@ namespace CaltaVan
             }
             finally
             {
-                WlanApi.FreeMibTable(buffer);
+                Marshal.FreeCoTaskMem(buffer);
             }
 
             return null;

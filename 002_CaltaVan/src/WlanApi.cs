@@ -48,9 +48,6 @@ namespace CaltaVan
         public static extern int GetIpNetTable(IntPtr pIpNetTable, ref int pdwSize, bool bOrder);
 
         [DllImport("iphlpapi.dll")]
-        public static extern void FreeMibTable(IntPtr plpNetTable);
-
-        [DllImport("iphlpapi.dll")]
         public static extern int GetIpAddrTable(IntPtr pIpAddrTable, ref int pdwSize, bool bOrder);
     }
 
