@@ -106,7 +106,8 @@ namespace Windows.Devices.Enumeration
     public enum DevicePairingProtectionLevel
     {
         Default = 0,
-        None = 1
+        None = 1,
+        Encryption = 2
     }
 
     public enum DevicePairingResultStatus

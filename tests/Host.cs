@@ -57,6 +57,8 @@ namespace Tests
             set { File.WriteAllText(Path.Combine(Dir, "adapter.txt"), value); }
         }
         public string Output { get { lock (output) return output.ToString(); } }
+        /// <summary>The program's user and system time so far, in clock ticks (a hundredth of a second).</summary>
+        public long CpuTicks { get { return File.ReadAllText("/proc/" + process.Id + "/stat").Split(' ').Skip(13).Take(2).Sum(long.Parse); } }
         public string Url { get { return "http://localhost:" + Port + "/hotspot"; } }
 
         public static int FreePort()

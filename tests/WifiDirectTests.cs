@@ -60,6 +60,9 @@ namespace Tests
                 Assert.Equal(2, status["discoveredpeers"].Length);
                 Assert.Contains("peer P-1234|Phone one|1", host.Adapter);
                 Assert.Contains("device Phone one not yet paired. pairing now", host.Output);
+                long ticks = host.CpuTicks;
+                Thread.Sleep(2000);
+                Assert.True(host.CpuTicks - ticks < 100, "busy while connected");
 
                 host.Get("/wifidirect/terminate");
                 Assert.False(host.Get("/wifidirect/status")["connected"]);
@@ -79,7 +82,7 @@ namespace Tests
             using (var host = new Host(Peers))
             {
                 host.Start("test").WaitFor("::ready");
-                host.Get("/wifidirect/setup?id=not-base64!");
+                Assert.Equal(-1, host.Get("/wifidirect/setup?id=not-base64!")["error"]);
                 Assert.Equal("", host.Get("/wifidirect/status")["searchpeer"]["id"]);
                 host.Get("/wifidirect/setup?id=" + Base64("P-9999"));
                 host.WaitFor("device enumeration completed", 10);

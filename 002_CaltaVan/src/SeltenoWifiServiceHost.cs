@@ -52,12 +52,15 @@ namespace CaltaVan
             p.found = _pairdevice != null;
             p.connected = _connected != null;
 
-            foreach (DiscoveredDevice d in _discoveredDevices)
+            lock (_discoveredDevices)
             {
-                PeerInfo di = new PeerInfo();
-                di.id = d.DeviceInfo.Id;
-                di.name = d.DeviceInfo.Name;
-                p.discoveredpeers.Add(di);
+                foreach (DiscoveredDevice d in _discoveredDevices)
+                {
+                    PeerInfo di = new PeerInfo();
+                    di.id = d.DeviceInfo.Id;
+                    di.name = d.DeviceInfo.Name;
+                    p.discoveredpeers.Add(di);
+                }
             }
 
             return p;
@@ -131,7 +134,7 @@ namespace CaltaVan
                         {
                             if (_deviceWatcher != null) _deviceWatcher.Stop();
 
-                            _discoveredDevices.Clear();
+                            lock (_discoveredDevices) _discoveredDevices.Clear();
                             enumerationCompleted = false;
                             _retries = 0;
 
@@ -154,6 +157,10 @@ namespace CaltaVan
                             enumerationCompleted = true;
                         }
                     }
+                    else
+                    {
+                        Thread.Sleep(1000);
+                    }
                     for (int i = 0; !enumerationCompleted && i < 15; i++)
                     {
                         Thread.Sleep(1000);
@@ -175,19 +182,22 @@ namespace CaltaVan
         private async void OnDeviceAdded(DeviceWatcher deviceWatcher, DeviceInformation deviceInfo)
         {
             logger.Debug("discovery device added: " + deviceInfo2String(deviceInfo));
-            _discoveredDevices.Add(new DiscoveredDevice(deviceInfo));
+            lock (_discoveredDevices) _discoveredDevices.Add(new DiscoveredDevice(deviceInfo));
         }
 
         private async void OnDeviceRemoved(DeviceWatcher deviceWatcher, DeviceInformationUpdate deviceInfoUpdate)
         {
             logger.Debug("discovery device removed");
-            foreach (DiscoveredDevice foundDevice in _discoveredDevices)
+            lock (_discoveredDevices)
             {
-                if (foundDevice.DeviceInfo.Id == deviceInfoUpdate.Id)
+                foreach (DiscoveredDevice foundDevice in _discoveredDevices)
                 {
-                    logger.Debug("discovery device removed: " + deviceInfo2String(foundDevice.DeviceInfo));
-                    _discoveredDevices.Remove(foundDevice);
-                    break;
+                    if (foundDevice.DeviceInfo.Id == deviceInfoUpdate.Id)
+                    {
+                        logger.Debug("discovery device removed: " + deviceInfo2String(foundDevice.DeviceInfo));
+                        _discoveredDevices.Remove(foundDevice);
+                        break;
+                    }
                 }
             }
         }
@@ -195,13 +205,16 @@ namespace CaltaVan
         private async void OnDeviceUpdated(DeviceWatcher deviceWatcher, DeviceInformationUpdate deviceInfoUpdate)
         {
             logger.Debug("discovery device updated");
-            foreach (DiscoveredDevice foundDevice in _discoveredDevices)
+            lock (_discoveredDevices)
             {
-                if (foundDevice.DeviceInfo.Id == deviceInfoUpdate.Id)
+                foreach (DiscoveredDevice foundDevice in _discoveredDevices)
                 {
-                    foundDevice.UpdateDeviceInfo(deviceInfoUpdate);
-                    logger.Debug("discovery device updated: " + deviceInfo2String(foundDevice.DeviceInfo));
-                    break;
+                    if (foundDevice.DeviceInfo.Id == deviceInfoUpdate.Id)
+                    {
+                        foundDevice.UpdateDeviceInfo(deviceInfoUpdate);
+                        logger.Debug("discovery device updated: " + deviceInfo2String(foundDevice.DeviceInfo));
+                        break;
+                    }
                 }
             }
         }
@@ -216,8 +229,10 @@ namespace CaltaVan
         private async void handleDiscoveredDevices()
         {
             logger.Debug("handleDiscoveredDevices()");
+            DiscoveredDevice[] devices;
+            lock (_discoveredDevices) devices = _discoveredDevices.ToArray();
 
-            foreach (DiscoveredDevice deviceToPair in _discoveredDevices)
+            foreach (DiscoveredDevice deviceToPair in devices)
             {
                 bool foundDevice = false;
                 if (!String.IsNullOrEmpty(wifiDirectID) && deviceToPair.DeviceInfo.Id.ToLower().Contains(wifiDirectID.ToLower())) foundDevice = true;
@@ -355,6 +370,8 @@ namespace CaltaVan
             if (sender.ConnectionStatus == WiFiDirectConnectionStatus.Disconnected)
             {
                 logger.Debug("disconnected from " + sender.DeviceId);
+                sender.ConnectionStatusChanged -= OnConnectionStatusChanged;
+                sender.Dispose();
                 _pairdevice = null;
                 _connected = null;
             }
@@ -382,7 +399,7 @@ namespace CaltaVan
             // This might pop-up the Windows Connect UI
             IAsyncOperation<DevicePairingResult> pairingJob = customPairing.PairAsync(
                 ceremoniesSelected,
-                DevicePairingProtectionLevel.None,
+                DevicePairingProtectionLevel.Encryption,
                 connectionParams);
             pairingJob.Completed += new AsyncOperationCompletedHandler<DevicePairingResult>(this.pairAsyncJobCompleted);
             return true;
