@@ -39,7 +39,15 @@ namespace CaltaVan
                 IPEndPoint ipEndPoint = new IPEndPoint(ipAddress, port);
 
                 Socket tempSocket = new Socket(ipEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-                tempSocket.Connect(ipEndPoint);
+                try
+                {
+                    tempSocket.Connect(ipEndPoint);
+                }
+                catch (SocketException)
+                {
+                    tempSocket.Close();
+                    throw;
+                }
 
                 if (tempSocket.Connected)
                 {
