@@ -37,6 +37,8 @@ namespace Tests
                 Assert.Equal(0, host.Start("install serviceport=1400 hotspotpassword=pass#id#").Exit());
                 Assert.Equal("http://localhost:1400/hotspot", host.Config("baseAddress"));
                 Assert.Equal("pass#id#", host.Config("hotspotPassword"));
+                Assert.Equal(0, host.Start("install serviceport=1401").Exit());
+                Assert.Equal("pass#id#", host.Config("hotspotPassword"));
                 Assert.Equal(255, host.Start("install serviceport=abc").Exit());
                 Assert.Contains("Invalid port: ", host.Output);
                 Assert.Equal(0, host.Start("install").Exit());

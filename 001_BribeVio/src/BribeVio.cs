@@ -107,7 +107,10 @@ namespace BribeVio
                         Convert.ToInt32(servicePort);
                         var cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                         cfg.AppSettings.Settings["baseAddress"].Value = "http://localhost:" + servicePort + "/hotspot";
-                        cfg.AppSettings.Settings["hotspotPassword"].Value = hotspotPassword;
+                        if (hotspotPassword != null)
+                        {
+                            cfg.AppSettings.Settings["hotspotPassword"].Value = hotspotPassword;
+                        }
                         cfg.Save(ConfigurationSaveMode.Modified);
                     }
                     else
@@ -261,16 +264,28 @@ namespace BribeVio
                 seltenoHotspotService.SetHotspotDefaultSSID(ssidTemplate);
             }
             Hotspot.pythonProcess = Hotspot.createPythonProcess();
-            serviceHost.Open();
-            // The setup flag is reset to false after Setup has run, so this step runs only on the
-            // first start after the flag is set; if Setup throws, the flag stays true and it is
-            // tried again next start.
-            if ("true".Equals(ConfigurationManager.AppSettings["setup"]))
+            try
             {
-                seltenoHotspotService.Setup(null);
-                var cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                cfg.AppSettings.Settings["setup"].Value = "false";
-                cfg.Save(ConfigurationSaveMode.Modified);
+                serviceHost.Open();
+                // The setup flag is reset to false after Setup has run, so this step runs only on the
+                // first start after the flag is set; if Setup throws, the flag stays true and it is
+                // tried again next start.
+                if ("true".Equals(ConfigurationManager.AppSettings["setup"]))
+                {
+                    seltenoHotspotService.Setup(null);
+                    var cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                    cfg.AppSettings.Settings["setup"].Value = "false";
+                    cfg.Save(ConfigurationSaveMode.Modified);
+                }
+            }
+            catch (Exception)
+            {
+                // OnStop does not run after a failed start, so the helper process ends here.
+                if (Hotspot.pythonProcess != null && !Hotspot.pythonProcess.HasExited)
+                {
+                    Hotspot.pythonProcess.Kill();
+                }
+                throw;
             }
         }
 
