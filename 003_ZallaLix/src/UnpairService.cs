@@ -26,8 +26,8 @@ namespace ZallaLix
                 // Without an ID argument the tool exits without scanning.
                 return;
             }
-            // Called directly with null arguments to start the first watcher; the parameters are
-            // unused.
+            // Called directly with null arguments to start the first watcher; there is no finished
+            // watcher to stop yet.
             prog.OnEnumerationCompleted(null, null);
             // Polls once a second for at most 15 seconds, then exits whether or not the unpairing
             // has completed, because Main does not await the watcher or the unpair operation.
@@ -85,6 +85,11 @@ namespace ZallaLix
         /// <param name="o">The pboject.</param>
         public void OnEnumerationCompleted(DeviceWatcher deviceWatcher, object o)
         {
+            // The finished watcher stops before the next one starts, so one watcher runs at a time.
+            if (deviceWatcher != null)
+            {
+                deviceWatcher.Stop();
+            }
             if ( unpairCompleted == false)
             {
                 // Get selector for all devices that support Wi-Fi Direct's AssociationEndpoint
