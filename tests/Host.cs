@@ -30,7 +30,7 @@ namespace Tests
 
         public Host(string adapter = "")
         {
-            CopyDirectory(Path.Combine(Root, "001_BribeVio/bin/Debug/net48"), Bin);
+            CopyDirectory(Path.Combine(Root, "BribeVio/bin/Debug/net48"), Bin);
             Adapter = adapter;
             Registry["HotspotWindowsServicePort"] = Port;
             Config("setup", "false");

@@ -139,7 +139,7 @@ namespace Tests
         [Fact]
         public void ZallaLixUnpairsThePeersWhoseIdContainsTheArgument()
         {
-            string zallaLix = Path.Combine(Host.Root, "003_ZallaLix/bin/Debug/net48/ZallaLix.exe");
+            string zallaLix = Path.Combine(Host.Root, "ZallaLix/bin/Debug/net48/ZallaLix.exe");
             using (var host = new Host("peer P-1234|Phone one|1\npeer P-1235|Phone two|1\npeer Q-1|Other|1\n"))
             {
                 host.Start("P-123", exe: zallaLix).Exit();
