@@ -256,7 +256,7 @@ namespace BribeVio
             serviceHost = new ServiceHost(seltenoHotspotService, new Uri[] { new Uri(baseAddress) });
             seltenoHotspotService.SetHotspotDefaultPassword(defaultPassword);
             seltenoHotspotService.SetHotspotDefaultPort(port.ToString());
-            seltenoHotspotService.SetForceHotpotMode(forceHotspotMode);
+            seltenoHotspotService.SetForceHotspotMode(forceHotspotMode);
             Hotspot.initWifiDirect();
             logger.Debug("URI=" + baseAddress);
             if (ssidTemplate != null)

@@ -45,11 +45,11 @@ namespace CaltaVan
         private const String REG_NAME_FORCE_HOTSPOT_MODE = "ForceHotspotMode";
 
 
-        private static bool forceHotpotMode = false;
+        private static bool forceHotspotMode = false;
 
         private const String REG_ROOT = "HKEY_LOCAL_MACHINE";
         private const String REG_SUB_KEY_OFFLINE = @"\SOFTWARE\norvoFen\selteNoOffline";
-        private const String REG_KEY_NAME_PYTON = @"HKEY_LOCAL_MACHINE\SOFTWARE\norvoFen\selteNoOffline";
+        private const String REG_KEY_NAME_OFFLINE = @"HKEY_LOCAL_MACHINE\SOFTWARE\norvoFen\selteNoOffline";
         private const String REG_PYTHON_ROOT = @"HKEY_LOCAL_MACHINE\SOFTWARE\Python\PythonCore\2.7\InstallPath";
 
         private const string REG_PATH = "PathHotspot";
@@ -71,7 +71,7 @@ namespace CaltaVan
         /// expanded password.
         /// </summary>
         public static String HotspotDefaultPassword { get { return hotspotDefaultPassword; } set { hotspotDefaultPassword = HashPwd(value); } }
-        private List<Peer> jointedPeers = new List<Peer>();
+        private List<Peer> joinedPeers = new List<Peer>();
 
         public static Process pythonProcess;
 
@@ -140,8 +140,8 @@ namespace CaltaVan
             logger.Debug("Setting ForceHotspotMode to " + !on);
             // The registry stores the inverse of the argument, so turning Wi-Fi Direct on writes
             // ForceHotspotMode = false.
-            Microsoft.Win32.Registry.SetValue(REG_KEY_NAME_PYTON, REG_NAME_FORCE_HOTSPOT_MODE, !on);
-            forceHotpotMode = !on;
+            Microsoft.Win32.Registry.SetValue(REG_KEY_NAME_OFFLINE, REG_NAME_FORCE_HOTSPOT_MODE, !on);
+            forceHotspotMode = !on;
         }
         public static void StartWifiDirect()
         {
@@ -175,7 +175,7 @@ namespace CaltaVan
             }
             // In forced hotspot mode, Wi-Fi Direct is reported as possible but inactive, without
             // querying wifiservice.
-            if (forceHotpotMode)
+            if (forceHotspotMode)
             {
                 WifiDirectInfo winfo = new WifiDirectInfo();
                 winfo.canBeActivated = true;
@@ -187,16 +187,16 @@ namespace CaltaVan
 
         }
 
-        public static Boolean ForceHotpotMode
+        public static Boolean ForceHotspotMode
         {
             get
             {
-                return forceHotpotMode;
+                return forceHotspotMode;
             }
 
             set
             {
-                forceHotpotMode = value;
+                forceHotspotMode = value;
             }
         }
 
@@ -244,7 +244,7 @@ namespace CaltaVan
             logger.Debug("Python createPythonProcess()");
             try
             {
-                String basePath = (string)Microsoft.Win32.Registry.GetValue(REG_KEY_NAME_PYTON, REG_PATH, null);
+                String basePath = (string)Microsoft.Win32.Registry.GetValue(REG_KEY_NAME_OFFLINE, REG_PATH, null);
                 logger.Debug("Python basePath " + basePath);
                 if (basePath == null)
                 {
@@ -272,16 +272,16 @@ namespace CaltaVan
                 
                 logger.Debug("Python pythonPath " + pythonPath);
 
-                Process console = new Process();
-                console.StartInfo = new ProcessStartInfo(pythonPath + "\\python.exe", peertalkPath);
-                console.StartInfo.RedirectStandardOutput = true;
-                console.StartInfo.UseShellExecute = false;
-                console.StartInfo.CreateNoWindow = true;
+                Process process = new Process();
+                process.StartInfo = new ProcessStartInfo(pythonPath + "\\python.exe", peertalkPath);
+                process.StartInfo.RedirectStandardOutput = true;
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.CreateNoWindow = true;
                 // Output redirection requires UseShellExecute=false.
-                console.Start();
+                process.Start();
                 // Each non-empty output line is appended with a timestamp to pythonlog.txt next to
                 // the script. BeginOutputReadLine must run for these events to fire.
-                console.OutputDataReceived += (sender, args) =>
+                process.OutputDataReceived += (sender, args) =>
                 {
                     if (!string.IsNullOrEmpty(args.Data))
                     {
@@ -289,8 +289,8 @@ namespace CaltaVan
                         File.AppendAllText(basePath + "Python\\pythonlog.txt", line);
                     }
                 };
-                console.BeginOutputReadLine();
-                return console;
+                process.BeginOutputReadLine();
+                return process;
             }
             catch (Exception e)
             {
@@ -309,7 +309,7 @@ namespace CaltaVan
             {
                 // The port is read as a registry DWORD. A missing value makes the unboxing cast
                 // throw, and the exception is only logged.
-                int port = (int)Microsoft.Win32.Registry.GetValue(REG_KEY_NAME_PYTON, REG_WEBAPP_PORT_KEY, null);
+                int port = (int)Microsoft.Win32.Registry.GetValue(REG_KEY_NAME_OFFLINE, REG_WEBAPP_PORT_KEY, null);
                 // The id is appended to the query string without URL encoding.
                 string url = "http://localhost:" + port + "/selteno/hotspot/resetPairing?id=" + id;
                 logger.Debug("resetWifiDirectPairing url: " + url);
@@ -352,9 +352,9 @@ namespace CaltaVan
         {
             // Forced hotspot mode makes the API look unavailable to every caller that uses this
             // check, which routes them to the hosted network path.
-            if (forceHotpotMode)
+            if (forceHotspotMode)
             {
-                logger.Debug("*** forceHotpotMode is set to true, isWifiDirectAPIAvailable will return false!");
+                logger.Debug("*** forceHotspotMode is set to true, isWifiDirectAPIAvailable will return false!");
                 return false;
             }
             bool result = false;
@@ -364,7 +364,7 @@ namespace CaltaVan
         }
 
         /// <summary>
-        /// Unlike isWifiDirectAPIAvailable, this ignores forceHotpotMode. GetWifiDirectInfo can
+        /// Unlike isWifiDirectAPIAvailable, this ignores forceHotspotMode. GetWifiDirectInfo can
         /// therefore still report canBeActivated while hotspot mode is forced.
         /// </summary>
         public static bool isWifiDirectPossible()
@@ -418,14 +418,14 @@ namespace CaltaVan
                 } 
                 else if (interfaceStat == interfaceStatus.INTERFACE_FOUND_BUT_DEACTIVATED)
                 {
-                    HotspotInfo infoInterfaceAvailable = new HotspotInfo();
+                    HotspotInfo infoInterfaceDeactivated = new HotspotInfo();
 
-                    infoInterfaceAvailable.error = 0;
-                    infoInterfaceAvailable.status = "wlan_interface_deactivated";
-                    infoInterfaceAvailable.wifiDirectMode = true;
-                    infoInterfaceAvailable.ip = GetHotspotIPFromRegistry();
-                    infoInterfaceAvailable.prefix = getPrefix();
-                    return infoInterfaceAvailable;
+                    infoInterfaceDeactivated.error = 0;
+                    infoInterfaceDeactivated.status = "wlan_interface_deactivated";
+                    infoInterfaceDeactivated.wifiDirectMode = true;
+                    infoInterfaceDeactivated.ip = GetHotspotIPFromRegistry();
+                    infoInterfaceDeactivated.prefix = getPrefix();
+                    return infoInterfaceDeactivated;
                 } else
                 {
                     HotspotInfo infoNoInterfaceFound = new HotspotInfo();
@@ -443,7 +443,7 @@ namespace CaltaVan
                 HotspotInfo info = GetInstance().HealthCheck(true);
                 info.prefix = getPrefix();
                 // This branch is reached only when isWifiDirectAPIAvailable() returned false, so
-                // the call here returns false again, unless forceHotpotMode or API availability
+                // the call here returns false again, unless forceHotspotMode or API availability
                 // changes in between.
                 info.wifiDirectMode = isWifiDirectAPIAvailable();
 
@@ -557,12 +557,12 @@ namespace CaltaVan
         public static List<Peer> GetPeers()
         {
             logger.Debug("Hotspot GetPeers()");
-            return GetInstance().GetJointedPeers();
+            return GetInstance().GetJoinedPeers();
         }
 
-        public static HotspotInfo GetJointedPeersCount()
+        public static HotspotInfo GetJoinedPeersCount()
         {
-            logger.Debug("Hotspot GetJointedPeersCount()");
+            logger.Debug("Hotspot GetJoinedPeersCount()");
             return new HotspotInfo
             {
                 peersCount = GetInstance().GetPeersCount()
@@ -578,8 +578,8 @@ namespace CaltaVan
         private static string GetHotspotIPFromRegistry()
         {
             logger.Debug("Hotspot GetHotspotIPFromRegistry()");
-            object regVaule = Microsoft.Win32.Registry.GetValue(REG_KEY_NAME, REG_VALUE_NAME, null);
-            String value = regVaule != null ? regVaule.ToString() : null;
+            object regValue = Microsoft.Win32.Registry.GetValue(REG_KEY_NAME, REG_VALUE_NAME, null);
+            String value = regValue != null ? regValue.ToString() : null;
             // The stored registry value is returned only when a wireless interface actually
             // carries DEFAULT_IP; otherwise the address is reported as FALLBACK_IP, whatever the
             // registry says.
@@ -735,14 +735,14 @@ namespace CaltaVan
             return info;
         }
 
-        private List<Peer> GetJointedPeers()
+        private List<Peer> GetJoinedPeers()
         {
-            lock (jointedPeers) return new List<Peer>(jointedPeers);
+            lock (joinedPeers) return new List<Peer>(joinedPeers);
         }
 
         private int GetPeersCount()
         {
-            lock (jointedPeers) return jointedPeers.Count;
+            lock (joinedPeers) return joinedPeers.Count;
         }
 
         private void GetStatus(ref HotspotInfo info)
@@ -898,7 +898,7 @@ namespace CaltaVan
 
         private void ResetHotspotService()
         {
-            lock (jointedPeers) jointedPeers.Clear();
+            lock (joinedPeers) joinedPeers.Clear();
         }
 
         private static string GetDefaultSSID()
@@ -1061,7 +1061,7 @@ namespace CaltaVan
             logger.Debug(joined.macAddress + " join");
             // Each authenticated join adds an entry, so the same MAC address can appear more than
             // once.
-            lock (jointedPeers) jointedPeers.Add(joined);
+            lock (joinedPeers) joinedPeers.Add(joined);
         }
 
         private void OnPeerLeave(WLAN_HOSTED_NETWORK_PEER_STATE state)
@@ -1069,13 +1069,13 @@ namespace CaltaVan
             string mac = IPUtils.MacToString(state.PeerMacAddress);
             // Removes at most one matching entry and then breaks out at once, because modifying
             // the list while the enumeration continued would throw.
-            lock (jointedPeers)
+            lock (joinedPeers)
             {
-                foreach (Peer peer in jointedPeers)
+                foreach (Peer peer in joinedPeers)
                 {
                     if (peer.macAddress.Equals(mac))
                     {
-                        jointedPeers.Remove(peer);
+                        joinedPeers.Remove(peer);
                         logger.Debug(mac + " leave");
                         break;
                     }
@@ -1168,7 +1168,7 @@ namespace CaltaVan
             return string.Format("{0}.{1}.{2}.{3}", ((int)ipaddr >> 24) & 0xff, ((int)ipaddr >> 16) & 0xff, ((int)ipaddr >> 8) & 0xff, (int)ipaddr & 0xff);
         }
 
-        private static void _waite()
+        private static void waitForKey()
         {
             Console.Write("\nPress any key to exit . . . ");
             Console.ReadKey(true);

@@ -14,7 +14,7 @@ namespace CaltaVan
 
         private class LookupTask
         {
-            private const int MAX_TRAY = 60;
+            private const int MAX_TRIES = 60;
 
             private readonly String mac;
             public Peer peer;
@@ -25,8 +25,8 @@ namespace CaltaVan
             }
             public void Start()
             {
-                int tray = 0;
-                while(peer == null && (tray++) < MAX_TRAY)
+                int tries = 0;
+                while(peer == null && (tries++) < MAX_TRIES)
                 {
                     Task t = new Task(LookupMac);
                     t.Start();

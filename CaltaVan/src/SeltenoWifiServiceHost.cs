@@ -128,9 +128,9 @@ namespace CaltaVan
                 {
                     if (_pairdevice == null)
                     {
-                        Hotspot.interfaceStatus i = Hotspot.scanInterfaces();
-                        logger.Debug("interface status " + i);
-                        if (i == Hotspot.interfaceStatus.ACTIVE_INTERFACE_FOUND)
+                        Hotspot.interfaceStatus interfaceStat = Hotspot.scanInterfaces();
+                        logger.Debug("interface status " + interfaceStat);
+                        if (interfaceStat == Hotspot.interfaceStatus.ACTIVE_INTERFACE_FOUND)
                         {
                             if (_deviceWatcher != null) _deviceWatcher.Stop();
 

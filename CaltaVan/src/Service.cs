@@ -202,10 +202,10 @@ namespace CaltaVan
             Hotspot.DefaultSSID = ssid;
         }
 
-        public void SetForceHotpotMode(bool forceHotpotMode)
+        public void SetForceHotspotMode(bool forceHotspotMode)
         {
-            logger.Debug("SetForceHotpotMode forceHotpotMode=" + forceHotpotMode);
-            Hotspot.ForceHotpotMode = forceHotpotMode;
+            logger.Debug("SetForceHotspotMode forceHotspotMode=" + forceHotspotMode);
+            Hotspot.ForceHotspotMode = forceHotspotMode;
         }
 
         public void SetHotspotDefaultPort(string port)
@@ -231,7 +231,7 @@ namespace CaltaVan
         public HotspotInfo GetConnectedPeersCount()
         {
             logger.Debug("/peersCount");
-            HotspotInfo res = Hotspot.GetJointedPeersCount();
+            HotspotInfo res = Hotspot.GetJoinedPeersCount();
             logger.Debug("/peersCount returns " + ser.Serialize(res));
             return res;
         }

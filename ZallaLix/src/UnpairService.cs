@@ -82,7 +82,7 @@ namespace ZallaLix
         /// Called when the enumeration of nearby devices has completed.
         /// </summary>
         /// <param name="deviceWatcher">The DeviceWatcher that did the enumeration.</param>
-        /// <param name="o">The pboject.</param>
+        /// <param name="o">The object.</param>
         public void OnEnumerationCompleted(DeviceWatcher deviceWatcher, object o)
         {
             // The finished watcher stops before the next one starts, so one watcher runs at a time.
