@@ -185,7 +185,7 @@ namespace BribeVio
 
         protected override void OnStart(string[] args)
         {
-            logger.Debug(("OnStart"));
+            logger.Debug("OnStart");
             logger.Debug("Windows version " + Environment.OSVersion);
             // force close in case the service is still running
             if (serviceHost != null)

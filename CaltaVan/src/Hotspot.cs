@@ -1,7 +1,6 @@
 using CaltaVan;
 using log4net;
 using log4net.Config;
-using log4net.Config;
 using Microsoft.Win32;
 using NativeWifi;
 using System;
@@ -357,8 +356,7 @@ namespace CaltaVan
                 logger.Debug("*** forceHotspotMode is set to true, isWifiDirectAPIAvailable will return false!");
                 return false;
             }
-            bool result = false;
-            result = isWifiDirectPossible();
+            bool result = isWifiDirectPossible();
             logger.Debug("wifidirect API available = "+ result);
             return result;
         }
@@ -753,10 +751,8 @@ namespace CaltaVan
             IntPtr pWlanHostedNetworkStatus = IntPtr.Zero;
             WlanHostedNetworkQueryStatus(clientHandle, out pWlanHostedNetworkStatus, IntPtr.Zero);
             // If the query fails and returns a zero pointer, PtrToStructure is still called on it.
-            WLAN_HOSTED_NETWORK_STATUS Status = (WLAN_HOSTED_NETWORK_STATUS)Marshal.PtrToStructure(pWlanHostedNetworkStatus, typeof(WLAN_HOSTED_NETWORK_STATUS));
-            String status = Status.HostedNetworkState.ToString();
-
-            info.status = status;
+            WLAN_HOSTED_NETWORK_STATUS networkStatus = (WLAN_HOSTED_NETWORK_STATUS)Marshal.PtrToStructure(pWlanHostedNetworkStatus, typeof(WLAN_HOSTED_NETWORK_STATUS));
+            info.status = networkStatus.HostedNetworkState.ToString();
 
             // The status buffer is allocated by the WLAN API and must be released with
             // WlanFreeMemory, not Marshal.FreeHGlobal.
@@ -936,9 +932,8 @@ namespace CaltaVan
             {
                 // Each folded byte picks one letter from a 21-letter alphabet by value modulo 21,
                 // so the #id# token is always exactly six lowercase letters. For example a slot
-                // value of 200 gives 200 % 21 = 11, the twelfth letter. The short cast leaves the
-                // byte at 0..255, so Math.Abs never changes it.
-                s.Append("abcdefghkmnprstuvwxyz"[Math.Abs((short)sum[i]) % "abcdefghkmnprstuvwxyz".Length]);
+                // value of 200 gives 200 % 21 = 11, the twelfth letter.
+                s.Append("abcdefghkmnprstuvwxyz"[sum[i] % "abcdefghkmnprstuvwxyz".Length]);
             }
             // Only the #id# placeholder is substituted; a configured password without it is stored
             // unchanged.
@@ -1103,7 +1098,7 @@ namespace CaltaVan
             try
             {
                 int ret = WlanApi.GetIpAddrTable(pBuffer, ref buffer_size, false);
-                if (ret != 0) throw new Win32Exception(ret);
+                if (ret != ERROR_SUCCESS) throw new Win32Exception(ret);
 
                 int rowSize = Marshal.SizeOf(typeof(MIB_IPADDRROW));
                 // The table starts with a 32-bit row count followed by the rows.
@@ -1165,7 +1160,7 @@ namespace CaltaVan
         }
         private static string IPToString(int ipaddr)
         {
-            return string.Format("{0}.{1}.{2}.{3}", ((int)ipaddr >> 24) & 0xff, ((int)ipaddr >> 16) & 0xff, ((int)ipaddr >> 8) & 0xff, (int)ipaddr & 0xff);
+            return string.Format("{0}.{1}.{2}.{3}", (ipaddr >> 24) & 0xff, (ipaddr >> 16) & 0xff, (ipaddr >> 8) & 0xff, ipaddr & 0xff);
         }
 
         private static void waitForKey()

@@ -31,8 +31,7 @@ namespace CaltaVan
 
         private void ConnectSocket(string host, int port)
         {
-            IPHostEntry ipHostEntry = null;
-            ipHostEntry = Dns.GetHostEntry(host);
+            IPHostEntry ipHostEntry = Dns.GetHostEntry(host);
 
             foreach (IPAddress ipAddress in ipHostEntry.AddressList)
             {

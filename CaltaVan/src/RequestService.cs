@@ -19,7 +19,7 @@ namespace CaltaVan
             JsonFromSmartphone jfs = null;
             try
             {
-                jfs = (JsonFromSmartphone)serializer.Deserialize(input, typeof(JsonFromSmartphone));
+                jfs = serializer.Deserialize<JsonFromSmartphone>(input);
                 requestThread(jfs.url, jfs.requestJson, jfs.type);
             }
             catch (Exception)

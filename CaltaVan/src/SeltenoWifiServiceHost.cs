@@ -175,8 +175,7 @@ namespace CaltaVan
 
         public string deviceInfo2String(DeviceInformation deviceInterface)
         {
-            string deviceInfo = deviceInterface.Name + " (" + deviceInterface.Id + ")";
-            return deviceInfo;
+            return deviceInterface.Name + " (" + deviceInterface.Id + ")";
         }
 
         private async void OnDeviceAdded(DeviceWatcher deviceWatcher, DeviceInformation deviceInfo)
@@ -394,7 +393,6 @@ namespace CaltaVan
             customPairing.PairingRequested += this.OnPairingRequested;
 
             DevicePairingKinds ceremoniesSelected = DevicePairingKinds.ConfirmOnly;
-            ceremoniesSelected = DevicePairingKinds.ConfirmOnly;
 
             // This might pop-up the Windows Connect UI
             IAsyncOperation<DevicePairingResult> pairingJob = customPairing.PairAsync(

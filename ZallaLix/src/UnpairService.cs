@@ -45,8 +45,7 @@ namespace ZallaLix
         /// <returns>A user friendly string to represent a device information.</returns>
         public string deviceInfo2String(DeviceInformation deviceInterface)
         {
-            string str = deviceInterface.Name + " (" + deviceInterface.Id + ")";
-            return str;
+            return deviceInterface.Name + " (" + deviceInterface.Id + ")";
         }
 
         /// <summary>
