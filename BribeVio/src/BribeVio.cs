@@ -20,9 +20,8 @@ namespace BribeVio
     public class BribeVio : ServiceBase
     {
         /// <summary>
-        /// This name must stay equal to the ServiceName set in ProjectInstaller, because
-        /// IsInstalled and the console test look the service up by this constant while the
-        /// installer registers the other string.
+        /// The service's name: InitializeComponent gives it to the service, ProjectInstaller
+        /// registers it and IsInstalled looks the service up by it.
         /// </summary>
         public const string SeltenoServiceHostName = "BribeVio";
         private const string REG_ROOT = "HKEY_LOCAL_MACHINE";
@@ -447,7 +446,7 @@ namespace BribeVio
             serviceInstaller = new ServiceInstaller();
             // Service will run under system account
             serviceProcessInstaller.Account = ServiceAccount.LocalSystem;
-            serviceInstaller.ServiceName = "BribeVio";
+            serviceInstaller.ServiceName = BribeVio.SeltenoServiceHostName;
             serviceInstaller.DisplayName = "selteNo hotspot service";
             serviceInstaller.Description = "This selteNo service could be used to start and stop windows hosted network (hotspot)";
             // Automatic start only takes effect at boot, so the AfterInstall handler starts it
